@@ -1,0 +1,36 @@
+using System;
+using libnet;
+
+namespace example
+{
+    /// <summary>
+    /// 用法：example HOST PORT TEXT...
+    /// 把每个 TEXT 作为一条消息发给 HOST:PORT 的服务器，并打印回复
+    /// </summary>
+    class Program
+    {
+        static int Main(string[] args)
+        {
+            if (args.Length < 3)
+            {
+                Console.Error.WriteLine("usage: example HOST PORT TEXT...");
+                return 2;
+            }
+
+            var translation = new Translation();
+            translation.IpAddress = args[0];
+            translation.TcpPort = (short)ushort.Parse(args[1]);
+
+            for (int i = 2; i < args.Length; i++)
+            {
+                var reply = new Cmtp.cmtp_msg(4096);
+                int ret = translation.SendMsgAndReceive(i - 1, translation.Charset.GetBytes(args[i]), ref reply);
+                string text = translation.Charset.GetString(reply.data, 0, (int)reply.head.content_length);
+                Console.WriteLine("ret={0} msgId={1} reply={2}", ret, reply.head.msgId, text);
+            }
+
+            translation.disconnect();
+            return 0;
+        }
+    }
+}
