@@ -57,7 +57,8 @@ namespace libnet
             uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
             // SIO_UDP_CONNRESET with false stops an ICMP port-unreachable reply from failing later
             // receives on this socket; it must be set before any receive is started.
-            Client.Client.IOControl((int)SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
+            if (OperatingSystem.IsWindows())
+                Client.Client.IOControl((int)SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
         }
         /// <summary>
         /// 客户端
@@ -87,6 +88,7 @@ namespace libnet
             try
             {
                 var buffs = Charset.GetBytes(message);
+                ServerAddress = new System.Net.IPEndPoint(broadcastAddress, port);
                 var r = Client.Send(buffs, buffs.Length, ServerAddress);
             }
             catch (System.Exception)
