@@ -114,7 +114,8 @@ namespace libnet
             if (0 > socket)
             {
                 // Zero means not connected throughout this class, so a failed connect is reset to
-                // it.
+                // it, and its init is paired with a quit here.
+                Cmtp.cmtp_quit();
                 socket = 0;
                 return false;
             }
@@ -190,13 +191,17 @@ namespace libnet
                     if (0 != ret)
                     {
                         // A nonzero send result is returned as is, so callers may see native codes
-                        // besides the named ones.
+                        // besides the named ones; the connection is dropped so the next call
+                        // reconnects.
+                        disconnect();
                         return ret;
                     }
 
                     
-                    //接收数据
-                    return Cmtp.cmtp_recv(socket, ref outmsg);
+                    //接收数据，失败则断开，下次调用时重新连接
+                    ret = Cmtp.cmtp_recv(socket, ref outmsg);
+                    if (0 > ret) disconnect();
+                    return ret;
                 }
                 finally
                 {

@@ -76,6 +76,11 @@ namespace libnet
         private System.AsyncCallback OnDataReceiveCallBack;
 
         /// <summary>
+        /// 接收循环是否已开始
+        /// </summary>
+        private bool receiving;
+
+        /// <summary>
         /// 发送一个文本数据；UDP发送失败机率基本没有,实际项目中不做成功判断也可以
         /// 详情 参考：服务器的UDP同一端口发送与接收端口不同问题
         /// http://bbs.csdn.net/topics/390689629?page=1#post-399083846
@@ -100,9 +105,9 @@ namespace libnet
             //异步接收消息
             try
             {
-                // Every call starts another receive, and each callback restarts one in finally, so
-                // repeated sends stack up parallel receive loops.
-                Client.BeginReceive(OnDataReceiveCallBack, Client);
+                // Only the first call starts a receive; each callback restarts one in finally.
+                if (!receiving) Client.BeginReceive(OnDataReceiveCallBack, Client);
+                receiving = true;
                 return 0;
             }
             catch (System.Exception)

@@ -93,21 +93,27 @@ namespace libnet.Tests
         }
 
         [Fact]
-        public void ServerClosingTheConnectionIsConnectionClosed()
+        public void ServerClosingTheConnectionIsConnectionClosedThenReconnects()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var translation = Connect(((IPEndPoint)listener.LocalEndpoint).Port);
             var closer = new Thread(() =>
             {
-                //读完请求的包头后关闭连接
-                using var client = listener.AcceptTcpClient();
-                client.GetStream().ReadExactly(new byte[32]);
-            });
+                //读完请求的包头后关闭连接；下一个连接原样返回包头
+                using (var client = listener.AcceptTcpClient())
+                    client.GetStream().ReadExactly(new byte[32]);
+                using var next = listener.AcceptTcpClient();
+                var head = new byte[32];
+                next.GetStream().ReadExactly(head);
+                next.GetStream().Write(head);
+            }) { IsBackground = true };
             closer.Start();
 
             var reply = new Cmtp.cmtp_msg(4096);
             Assert.Equal(Translation.CMTP_CONNECTION_CLOSED, translation.SendMsgAndReceive(1, null, ref reply));
+            Assert.Equal(0, translation.SendMsgAndReceive(2, null, ref reply));
+            Assert.Equal(2u, reply.head.msgId);
             closer.Join();
             listener.Stop();
             translation.disconnect();
