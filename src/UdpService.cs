@@ -94,7 +94,7 @@ namespace libnet
             {
                 var buffs = Charset.GetBytes(message);
                 ServerAddress = new System.Net.IPEndPoint(broadcastAddress, port);
-                var r = Client.Send(buffs, buffs.Length, ServerAddress);
+                Client.Send(buffs, buffs.Length, ServerAddress);
             }
             catch (System.Exception)
             {
