@@ -14,7 +14,7 @@ namespace libnet
             public uint type;
             public uint content_length;
             /// <summary>
-            /// A C# char is two bytes; the native side must expect that same width here.
+            /// Marshalled as one byte (the default ANSI char), as the native char.
             /// </summary>
             public char is_length_fixed;
             public uint ver;
